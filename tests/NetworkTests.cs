@@ -15,7 +15,7 @@ public sealed class NetworkTests : GameTest
 {
     private readonly List<string> replies = [];
     private ZPackage? state;
-    private ISocket? server;
+    private ISocket? serverSocket;
 
     private static ZPackage State(int version, long revision, int capacity, params string[] data)
     {
@@ -35,9 +35,9 @@ public sealed class NetworkTests : GameTest
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         this.Game = new Game(["client", $"127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}"]);
-        this.server = new ZSocket(listener.AcceptTcpClient());
+        this.serverSocket = new ZSocket(listener.AcceptTcpClient());
         listener.Stop();
-        var server = new ZRpc(this.server);
+        var server = new ZRpc(this.serverSocket);
         server.Register("FuelCapacity_Query_v1", rpc => rpc.Invoke("FuelCapacity_State_v1", State(1, 1, 70, "smelter=80")));
         server.Register<string>("FuelCapacity_Command_v1", (rpc, command) => rpc.Invoke("FuelCapacity_Reply_v1", "Server ran: " + command));
         return server;
@@ -93,7 +93,7 @@ public sealed class NetworkTests : GameTest
     {
         var server = this.Serve();
         this.Until(() => this.Capacities[0] == 80, server.Update);
-        this.server!.Close();
+        this.serverSocket!.Close();
         this.Until(() => !ZNet.instance);
         Assert.Equal([20, 20, 20, 20], this.Capacities);
         Assert.Contains("Join a world first.", this.Run("fuelcapacity 70"));

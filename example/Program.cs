@@ -24,8 +24,9 @@ public sealed class Game
     {
         this.Loader.AddComponent<Plugin>();
         var session = new GameObject("_ZNet").AddComponent<ZNet>();
+        var colon = args[1].LastIndexOf(':');
         if (args[0] == "server") session.StartServer(int.Parse(args[1]), args[2..]);
-        else session.Connect(args[1][..args[1].LastIndexOf(':')], int.Parse(args[1][(args[1].LastIndexOf(':') + 1)..]));
+        else session.Connect(args[1][..colon], int.Parse(args[1][(colon + 1)..]));
         var scene = new GameObject("_ZNetScene").AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(new[] { "smelter", "blastfurnace", "kiln" }.Select(name => new GameObject(name)));
         var coal = Item("Coal", "$item_coal");

@@ -51,12 +51,12 @@ internal sealed class CapacityNetwork
 
     private void EnsureSession()
     {
-        var z = ZNet.instance;
+        var current = ZNet.instance;
         // A new or vanished ZNet instance means a new session; all per-session state is dropped
         // before adopting it.
-        if (ReferenceEquals(this.session, z)) return;
+        if (ReferenceEquals(this.session, current)) return;
         this.Stop();
-        this.session = z;
+        this.session = current;
         if (this.session && this.session.IsServer()) this.Apply(this.plugin.Configured);
     }
 

@@ -8,7 +8,7 @@ using FuelCapacity.Core;
 using HarmonyLib;
 using Jotunn.Utils;
 
-[BepInPlugin("lormelor.fuelcapacity", "Fuel Capacity", "0.1.0")]
+[BepInPlugin(Guid, "Fuel Capacity", Version)]
 [BepInDependency(Jotunn.Main.ModGuid)]
 [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Patch)]
 public sealed class Plugin : BaseUnityPlugin

@@ -78,7 +78,7 @@ internal sealed class CapacityNetwork
             // The set's Add doubles as the "already registered" check, so each peer connection
             // gets its handlers once.
             if (!peer.IsReady() || peer.m_rpc is null || !this.registered.Add(peer.m_rpc)) continue;
-            peer.m_rpc.Register(Query, new ZRpc.RpcMethod.Method(this.OnQuery));
+            peer.m_rpc.Register(Query, this.OnQuery);
             peer.m_rpc.Register<string>(Request, this.OnRequest);
             peer.m_rpc.Register<ZPackage>(State, this.OnState);
             peer.m_rpc.Register<string>(Reply, this.OnReply);
